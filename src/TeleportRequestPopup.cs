@@ -539,12 +539,12 @@ internal static class TeleportRequestPopup
     private static Vector2 ClampToScreen(RectTransform parent, Vector2 pos)
     {
         var rect = parent.rect;
-        // 160 is half of WINDOW_W; the current height is used, so the allowed range narrows as
-        // rows are added.
+        // 160 is half of WINDOW_W; pos is the top edge (the pivot), and the current height is used,
+        // so the allowed range narrows as rows are added.
         float halfW = 160f;
-        float halfH = _windowRect!.sizeDelta.y * 0.5f;
+        float height = _windowRect!.sizeDelta.y;
         pos.x = Mathf.Clamp(pos.x, rect.xMin + halfW, rect.xMax - halfW);
-        pos.y = Mathf.Clamp(pos.y, rect.yMin + halfH, rect.yMax - halfH);
+        pos.y = Mathf.Clamp(pos.y, rect.yMin + height, rect.yMax);
         return pos;
     }
 
@@ -744,17 +744,17 @@ internal static class TeleportRequestPopup
     }
 
     /// <summary>
-    /// Uses the empty-window height (38, half 19), because this runs when the window is built,
-    /// before any rows exist.
+    /// Uses the empty-window height (38), because this runs when the window is built, before any
+    /// rows exist; pos is the top edge (the pivot).
     /// </summary>
     private static Vector2 ClampToCanvas(Vector2 pos)
     {
         if (_canvas == null) return pos;
         var rect = ((RectTransform)_canvas!.transform).rect;
         float halfW = WINDOW_W * 0.5f;
-        float halfH = (HEADER_H + PAD * 2) * 0.5f;
+        float height = HEADER_H + PAD * 2;
         pos.x = Mathf.Clamp(pos.x, rect.xMin + halfW, rect.xMax - halfW);
-        pos.y = Mathf.Clamp(pos.y, rect.yMin + halfH, rect.yMax - halfH);
+        pos.y = Mathf.Clamp(pos.y, rect.yMin + height, rect.yMax);
         return pos;
     }
 
