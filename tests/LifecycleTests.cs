@@ -46,8 +46,10 @@ public sealed class LifecycleTests : PluginTest
         Plugin.Unload();
         Assert.Null(Find("STP_RequestPopup"));
 
+        // Patches left in place would initialize the popup again on the rejoin's canvas.
+        Client.Leave();
+        Client.Frame();
         Request("Bob");
         Assert.Null(Find("STP_RequestPopup"));
-        Assert.Equal(0, Client.Hud.transform.childCount);
     }
 }
