@@ -27,6 +27,10 @@ public sealed class DragTests : PluginTest
         Assert.Contains("STP_RequestPopup [1600,0 320x85]", Screen);
         Drag(new Vector2(-9000, 9000));
         Assert.Contains("STP_RequestPopup [0,995 320x85]", Screen);
+
+        Restart();
+        Request("Bob");
+        Assert.Contains("STP_RequestPopup [0,995 320x85]", Screen);
     }
 
     [Fact]
