@@ -539,9 +539,9 @@ internal static class TeleportRequestPopup
     private static Vector2 ClampToScreen(RectTransform parent, Vector2 pos)
     {
         var rect = parent.rect;
-        // 160 is half of WINDOW_W; pos is the top edge (the pivot), and the current height is used,
-        // so the allowed range narrows as rows are added.
-        float halfW = 160f;
+        // pos is the top edge (the pivot), and the current height is used, so the allowed range
+        // narrows as rows are added.
+        float halfW = WINDOW_W * 0.5f;
         float height = _windowRect!.sizeDelta.y;
         pos.x = Mathf.Clamp(pos.x, rect.xMin + halfW, rect.xMax - halfW);
         pos.y = Mathf.Clamp(pos.y, rect.yMin + height, rect.yMax);
