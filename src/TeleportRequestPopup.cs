@@ -64,7 +64,7 @@ internal static class TeleportRequestPopup
     private static GameObject? _window;
     private static RectTransform? _windowRect;
     private static RectTransform? _headerRect;
-    private static GameObject? _headerBg;
+    private static GameObject? _dragHandle;
     private static RectTransform? _rowsRoot;
     private static TextMeshProUGUI? _queueLabel;
     private static TextMeshProUGUI? _pinLabel;
@@ -109,7 +109,7 @@ internal static class TeleportRequestPopup
         _window = null;
         _windowRect = null;
         _headerRect = null;
-        _headerBg = null;
+        _dragHandle = null;
         _rowsRoot = null;
         _queueLabel = null;
         _pinLabel = null;
@@ -161,11 +161,11 @@ internal static class TeleportRequestPopup
         hr.anchoredPosition = Vector2.zero;
         _headerRect = header.GetComponent<RectTransform>();
 
-        _headerBg = MakeChild("DragHandle", header.transform);
-        var handleBg = _headerBg.AddComponent<Image>();
+        _dragHandle = MakeChild("DragHandle", header.transform);
+        var handleBg = _dragHandle.AddComponent<Image>();
         // Near-zero alpha lets the header colour show through the drag handle that covers it.
         handleBg.color = new Color(0, 0, 0, 0.01f);
-        FillParent(_headerBg);
+        FillParent(_dragHandle);
 
         var titleGo = MakeChild("Title", header.transform);
         var title = titleGo.AddComponent<TextMeshProUGUI>();
@@ -411,12 +411,12 @@ internal static class TeleportRequestPopup
     private static void UpdateDragState()
     {
         // A pinned window cannot be dragged; the clamp keeps a dragged window inside the canvas.
-        if (_pinned || _headerBg == null || _windowRect == null || _canvas == null) return;
+        if (_pinned || _dragHandle == null || _windowRect == null || _canvas == null) return;
 
         var canvasRect = _canvas!.GetComponent<RectTransform>();
         if (canvasRect == null) return;
 
-        DragService.Tick(_windowRect, _headerBg.transform,
+        DragService.Tick(_windowRect, _dragHandle.transform,
             pos => ClampToScreen(canvasRect, pos),
             OnDragFinished,
             canvasRect,
@@ -782,7 +782,7 @@ internal static class TeleportRequestPopup
         _window = null;
         _windowRect = null;
         _headerRect = null;
-        _headerBg = null;
+        _dragHandle = null;
         _rowsRoot = null;
         _queueLabel = null;
         _pinLabel = null;
