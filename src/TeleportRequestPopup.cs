@@ -74,7 +74,7 @@ internal static class TeleportRequestPopup
     /// <summary>
     /// Uses the GameObject's active state, not _visible.
     /// </summary>
-    internal static bool IsVisible => _window != null && _window!.activeSelf;
+    internal static bool IsVisible => _window != null && _window.activeSelf;
 
     internal static void Initialize(Canvas canvas, int layer)
     {
@@ -105,7 +105,7 @@ internal static class TeleportRequestPopup
         if (_windowRect != null)
             DragService.Cancel(_windowRect);
 
-        if (_window != null) Object.Destroy(_window!);
+        if (_window != null) Object.Destroy(_window);
         _window = null;
         _windowRect = null;
         _headerRect = null;
@@ -127,7 +127,7 @@ internal static class TeleportRequestPopup
         _window = new GameObject("STP_RequestPopup");
         _window.layer = _layer;
         Object.DontDestroyOnLoad(_window);
-        _window.transform.SetParent(_canvas!.transform, false);
+        _window.transform.SetParent(_canvas.transform, false);
 
         _windowRect = _window.AddComponent<RectTransform>();
         _windowRect.anchorMin = new Vector2(0.5f, 0.5f);
@@ -190,8 +190,8 @@ internal static class TeleportRequestPopup
         FillParent(pinTxtGo);
 
         var pinButton = pinBtnGo.AddComponent<Button>();
-        StyleButton(pinButton, _pinGraphic!);
-        ClickService.Register(pinBtnGo.GetComponent<RectTransform>(), _pinGraphic!,
+        StyleButton(pinButton, _pinGraphic);
+        ClickService.Register(pinBtnGo.GetComponent<RectTransform>(), _pinGraphic,
             "PopupPin", OnPinClicked);
 
         var closeBtnGo = MakeChild("CloseBtn", header.transform);
@@ -226,7 +226,7 @@ internal static class TeleportRequestPopup
         _rowsRoot.offsetMin = new Vector2(PAD, PAD + QUEUE_H);
         _rowsRoot.offsetMax = new Vector2(-PAD, -(HEADER_H + PAD));
 
-        var queueGo = MakeChild("QueueTxt", _window!.transform);
+        var queueGo = MakeChild("QueueTxt", _window.transform);
         _queueLabel = queueGo.AddComponent<TextMeshProUGUI>();
         _queueLabel.fontSize = 9f;
         _queueLabel.alignment = TextAlignmentOptions.Left;
@@ -413,7 +413,7 @@ internal static class TeleportRequestPopup
         // A pinned window cannot be dragged; the clamp keeps a dragged window inside the canvas.
         if (_pinned || _dragHandle == null || _windowRect == null || _canvas == null) return;
 
-        var canvasRect = _canvas!.GetComponent<RectTransform>();
+        var canvasRect = _canvas.GetComponent<RectTransform>();
         if (canvasRect == null) return;
 
         DragService.Tick(_windowRect, _dragHandle.transform,
@@ -459,7 +459,7 @@ internal static class TeleportRequestPopup
 
     private static UnityAction Safe(string name, Action action)
     {
-        return (UnityAction)new Action(() =>
+        return new Action(() =>
         {
             try
             {
@@ -651,7 +651,7 @@ internal static class TeleportRequestPopup
         _enteredHeld = false;
         // Cancels any drag still in progress so it does not continue while the window is hidden.
         if (_windowRect != null) DragService.Cancel(_windowRect);
-        if (_window != null) _window!.SetActive(false);
+        if (_window != null) _window.SetActive(false);
     }
 
     private static void OnAccept(string playerName)
@@ -732,8 +732,8 @@ internal static class TeleportRequestPopup
 
         if (_pinGraphic != null)
         {
-            _pinGraphic!.color = _pinned ? PinOnBg : PinOffBg;
-            ClickService.Rebase(_pinGraphic!);
+            _pinGraphic.color = _pinned ? PinOnBg : PinOffBg;
+            ClickService.Rebase(_pinGraphic);
         }
     }
 
@@ -750,7 +750,7 @@ internal static class TeleportRequestPopup
     private static Vector2 ClampToCanvas(Vector2 pos)
     {
         if (_canvas == null) return pos;
-        var rect = ((RectTransform)_canvas!.transform).rect;
+        var rect = ((RectTransform)_canvas.transform).rect;
         float halfW = WINDOW_W * 0.5f;
         float height = HEADER_H + PAD * 2;
         pos.x = Mathf.Clamp(pos.x, rect.xMin + halfW, rect.xMax - halfW);
@@ -761,7 +761,7 @@ internal static class TeleportRequestPopup
     private static void SavePosition()
     {
         // With no window, the saved position is re-read and clamped instead.
-        var pos = _windowRect != null ? _windowRect!.anchoredPosition : LoadPosition();
+        var pos = _windowRect != null ? _windowRect.anchoredPosition : LoadPosition();
         Plugin.SaveRequestPopupState(pos.x, pos.y, _pinned);
     }
 
@@ -777,7 +777,7 @@ internal static class TeleportRequestPopup
         _enteredHeld = false;
         _built = false;
         _canvas = null;
-        if (_window != null) Object.Destroy(_window!);
+        if (_window != null) Object.Destroy(_window);
 
         _window = null;
         _windowRect = null;
